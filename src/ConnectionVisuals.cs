@@ -212,7 +212,7 @@ namespace SeldeNo
                     RouteDefinition route = RouteRegistry.Get(ContainerRegistry.GetAssignedRouteId(chest));
                     // A chest with no route, or a route of another kind, falls through to the tool
                     // check rather than clearing the context here.
-                    if (route != null && route.Kind == RouteKind.Crafting)
+                    if (route != null && route.Kind == RouteKind.Station)
                     {
                         SetContext(VisualMode.ChestStation, chest.GetInstanceID(), route.Id,
                             null, null, chest, null);

@@ -972,7 +972,7 @@ public sealed class Plugin : BaseUnityPlugin
 		{
 			try
 			{
-				_harmony.CreateClassProcessor(type).Patch();
+				if (type.IsDefined(typeof(HarmonyPatch), false)) _harmony.CreateClassProcessor(type).Patch();
 			}
 			catch (Exception ex)
 			{
@@ -1056,7 +1056,7 @@ public sealed class Plugin : BaseUnityPlugin
 		MultiUserChestCompat.Reset();
 		if (_harmony != null)
 		{
-			_harmony.UnpatchSelf();
+			_harmony.UnpatchAll(_harmony.Id);
 		}
 		Log = null;
 		Instance = null;

@@ -1,0 +1,62 @@
+// Stand-in for BepInEx.Logging: a named log source that raises an event per entry and prints it to
+// the console. Not the real BepInEx.
+using System;
+
+namespace BepInEx.Logging;
+
+[Flags]
+public enum LogLevel
+{
+    None = 0,
+    Fatal = 1,
+    Error = 2,
+    Warning = 4,
+    Message = 8,
+    Info = 16,
+    Debug = 32,
+    All = Fatal | Error | Warning | Message | Info | Debug
+}
+
+public class LogEventArgs : EventArgs
+{
+    public LogEventArgs(object data, LogLevel level, ManualLogSource source)
+    {
+        Data = data;
+        Level = level;
+        Source = source;
+    }
+
+    public object Data { get; }
+
+    public LogLevel Level { get; }
+
+    public ManualLogSource Source { get; }
+
+    public override string ToString() => $"[{Level,-7}:{Source.SourceName}] {Data}";
+}
+
+public class ManualLogSource
+{
+    public ManualLogSource(string sourceName)
+    {
+        SourceName = sourceName;
+    }
+
+    public string SourceName { get; }
+
+    public event EventHandler<LogEventArgs> LogEvent;
+
+    public void Log(LogLevel level, object data)
+    {
+        var entry = new LogEventArgs(data, level, this);
+        Console.WriteLine(entry);
+        LogEvent?.Invoke(this, entry);
+    }
+
+    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
+    public void LogError(object data) => Log(LogLevel.Error, data);
+    public void LogWarning(object data) => Log(LogLevel.Warning, data);
+    public void LogMessage(object data) => Log(LogLevel.Message, data);
+    public void LogInfo(object data) => Log(LogLevel.Info, data);
+    public void LogDebug(object data) => Log(LogLevel.Debug, data);
+}

@@ -1,0 +1,13 @@
+// Stand-in for UnityEngine.Debug: log lines go to the console. Not the real engine.
+using System;
+
+namespace UnityEngine;
+
+public static class Debug
+{
+    public static void Log(object message) => Console.WriteLine(message);
+
+    public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+
+    public static void LogError(object message) => Console.WriteLine("Error: " + message);
+}
