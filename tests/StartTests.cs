@@ -24,7 +24,7 @@ public class StartTests
         List<System.Type> patchClasses = typeof(Plugin).Assembly.GetTypes()
             .Where(type => type.IsDefined(typeof(HarmonyPatch), false) && type != typeof(MyLittleUIAvailableAmountPatch)).ToList();
         Assert.True(patchClasses.Count > 30);
-        Assert.Empty(patchClasses.Where(type => !applied.Contains(type)));
+        Assert.All(patchClasses, type => Assert.Contains(type, applied));
         string log = host.Log.ToString();
         Assert.Contains("0.1.11 loaded.", log);
         Assert.DoesNotContain("Patch failed", log);
