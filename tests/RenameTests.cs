@@ -89,7 +89,7 @@ public class RenameTests
             foreach ((ChestNameHover format, string line) in formats)
             {
                 ModConfig.HoverNameFormat.Value = format;
-                Host.Step(1, 0.5f);
+                Host.Step(1, 0.55f);
                 Assert.Equal(line, Line());
             }
             Assert.EndsWith("\n[<color=#ffff00ff><b>$KEY_AltPlace + $KEY_Use</b></color>] Rename", chest.GetHoverText());
@@ -109,10 +109,10 @@ public class RenameTests
 
             ModConfig.ShowRenameHint.Value = true;
             chest.m_privacy = Container.PrivacySetting.Private;
-            Host.Step(1, 0.5f);
+            Host.Step(1, 0.55f);
             Assert.DoesNotContain("$hud_rename", chest.GetHoverText());
             chest.m_privacy = Container.PrivacySetting.Public;
-            Host.Step(1, 0.5f);
+            Host.Step(1, 0.55f);
             Assert.Contains("$hud_rename", chest.GetHoverText());
         }
         finally

@@ -5,6 +5,20 @@
 using System.Collections.Generic;
 using UnityEngine;
 
+internal static class StationItems
+{
+    /// <summary>The first item the inventory holds of the given kinds, found by name.</summary>
+    internal static ItemDrop.ItemData First(Inventory inventory, List<ItemDrop> kinds)
+    {
+        foreach (ItemDrop kind in kinds)
+        {
+            ItemDrop.ItemData item = inventory.GetItem(kind.m_itemData.m_shared.m_name);
+            if (item != null) return item;
+        }
+        return null;
+    }
+}
+
 public class Smelter : MonoBehaviour
 {
     public class ItemConversion
@@ -85,12 +99,7 @@ public class Smelter : MonoBehaviour
 
     private ItemDrop.ItemData FindCookableItem(Inventory inventory)
     {
-        foreach (ItemConversion conversion in m_conversion)
-        {
-            ItemDrop.ItemData item = inventory.GetItem(conversion.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
+        return StationItems.First(inventory, m_conversion.ConvertAll(conversion => conversion.m_from));
     }
 }
 
@@ -206,12 +215,7 @@ public class CookingStation : MonoBehaviour
 
     private ItemDrop.ItemData FindCookableItem(Inventory inventory)
     {
-        foreach (ItemConversion conversion in m_conversion)
-        {
-            ItemDrop.ItemData item = inventory.GetItem(conversion.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
+        return StationItems.First(inventory, m_conversion.ConvertAll(conversion => conversion.m_from));
     }
 }
 
@@ -265,12 +269,7 @@ public class Fermenter : MonoBehaviour
 
     private ItemDrop.ItemData FindCookableItem(Inventory inventory)
     {
-        foreach (ItemConversion conversion in m_conversion)
-        {
-            ItemDrop.ItemData item = inventory.GetItem(conversion.m_from.m_itemData.m_shared.m_name);
-            if (item != null) return item;
-        }
-        return null;
+        return StationItems.First(inventory, m_conversion.ConvertAll(conversion => conversion.m_from));
     }
 }
 
