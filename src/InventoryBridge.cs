@@ -72,7 +72,7 @@ namespace SeldeNo
             ThrowIfPending(context, () => MultiUserChestCompat.PrepareName(context, name, amount, quality, worldLevelBased));
 
             int left = amount - TakeUpTo(inventory, name, amount, quality, worldLevelBased);
-            List<Container> chests = new List<Container>(ContainerRegistry.GetMatching(context));
+            List<Container> chests = ContainerRegistry.GetMatching(context);
             for (int i = 0; i < chests.Count && left > 0; i++)
             {
                 Inventory chest = MultiUserChestCompat.GetEffectiveInventory(chests[i]);
