@@ -57,6 +57,7 @@ namespace SeldeNo
                 {
                     _contextActive = false;
                     _lastHover = null;
+                    _lastTool = null;
                     CleanupActive();
                     ResetContext();
                     _dirty = false;

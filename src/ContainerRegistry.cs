@@ -687,11 +687,11 @@ namespace SeldeNo
             {
                 if (left.StartsWith(right, StringComparison.OrdinalIgnoreCase))
                 {
-                    return -1;
+                    return 1;
                 }
                 if (right.StartsWith(left, StringComparison.OrdinalIgnoreCase))
                 {
-                    return 1;
+                    return -1;
                 }
             }
 

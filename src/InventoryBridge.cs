@@ -77,7 +77,7 @@ namespace SeldeNo
             {
                 Inventory chest = MultiUserChestCompat.GetEffectiveInventory(chests[i]);
                 if (chest == null || chest.CountItems(name, quality, worldLevelBased) == 0) continue;
-                if (!ContainerRegistry.TryTakeOwnership(chests[i])) continue;
+                if (chest == chests[i].GetInventory() && !ContainerRegistry.TryTakeOwnership(chests[i])) continue;
                 left -= TakeUpTo(chest, name, left, quality, worldLevelBased);
             }
         }
@@ -106,7 +106,7 @@ namespace SeldeNo
             for (int i = 0; i < chests.Count; i++)
             {
                 Inventory chest = MultiUserChestCompat.GetEffectiveInventory(chests[i]);
-                if (chest != null && chest.ContainsItem(item) && ContainerRegistry.TryTakeOwnership(chests[i])) return chest;
+                if (chest != null && chest.ContainsItem(item) && (chest != chests[i].GetInventory() || ContainerRegistry.TryTakeOwnership(chests[i]))) return chest;
             }
             return null;
         }

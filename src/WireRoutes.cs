@@ -244,9 +244,8 @@ internal static class RouteRegistry
         AttachKeywordHandlers(route);
         ValidateRouteAliases(route);
 
-        // A new crafting-skill station can claim titles of existing chests, so every chest is
-        // reindexed.
-        if (route.CraftingSkill) ContainerRegistry.ReindexAll();
+        // A new station can claim titles of existing chests, so every chest is reindexed.
+        ContainerRegistry.ReindexAll();
 
         return route;
     }
@@ -284,6 +283,7 @@ internal static class RouteRegistry
         RouteOrder.Add(route);
         AttachKeywordHandlers(route);
         ValidateRouteAliases(route);
+        ContainerRegistry.ReindexAll();
         return route;
     }
 

@@ -61,6 +61,7 @@ public class CompatTests
         Assert.Equal(4, Ore(chest.GetInventory()));
         Assert.Equal(0, Ore(host.Carried));
         Assert.Contains("$msg_added $item_copperore", host.Player.m_messages);
+        Assert.Equal(ZNet.GetUID() + 1, chest.GetComponent<ZNetView>().GetZDO().GetOwner());
 
         OpenElsewhere(chest);
         smelter.m_maxOre = 2;

@@ -123,6 +123,10 @@ public class ConnectionTests
 
         ModConfig.ShowConnections.Value = false;
         Assert.Empty(Settle());
+        ModConfig.ShowConnections.Value = true;
+        Assert.Single(Settle());
+        ModConfig.ShowConnections.Value = false;
+        Assert.Empty(Settle());
         host.Player.m_rightItem = null;
         host.Player.m_hovering = smelter.gameObject;
         Host.Step(20);

@@ -76,6 +76,28 @@ public class InventoryTests
     }
 
     [Fact]
+    public void ChestNamedForAModdedToolBeforeItIsFirstHeldServesItAfterTheReindex()
+    {
+        using Host host = new Host();
+        GameObject clay = Host.Item("Clay", "$item_clay");
+        Piece path = new GameObject("clay_path").AddComponent<Piece>();
+        path.m_resources = new[] { Host.Needs(clay, 2) };
+        ItemDrop.ItemData trowel = Host.Item("Trowel", "$item_trowel", ItemDrop.ItemData.ItemType.Tool).GetComponent<ItemDrop>().m_itemData;
+        trowel.m_shared.m_buildPieces = new PieceTable { m_pieces = { path.gameObject } };
+        Container chest = Host.Chest("Trowel", 3f, 2f, (clay, 6));
+        Host.Step(5);
+
+        host.Player.m_rightItem = trowel;
+        host.Player.HaveRequirements(path, Player.RequirementMode.CanBuild);
+        Host.Step(5);
+        Assert.True(host.Player.HaveRequirements(path, Player.RequirementMode.CanBuild));
+        host.Player.m_placePressed = true;
+        Host.Step();
+
+        Assert.Equal(4, chest.GetInventory().CountItems("$item_clay"));
+    }
+
+    [Fact]
     public void StationsRefillFromTheirRouteAndSharedGroupChests()
     {
         using Host host = new Host();

@@ -45,6 +45,7 @@ public class RegistryTests
         Container nineFar = Host.Chest("Smelter 9", 6f, 0f);
         Container nineNear = Host.Chest("Smelter 9", 2f, 0f);
         Container high = Host.Chest("Smelter 10", 3f, 0f);
+        Container plain = Host.Chest("Smelter", 5f, 0f);
         high.transform.position = new Vector3(3f, 40f, 0f);
         Host.Chest("Smelter", 11f, 0f);
         Host.Chest("Smelter", -3f, 0f).gameObject.AddComponent<PrivateArea>().m_radius = 1f;
@@ -55,10 +56,10 @@ public class RegistryTests
         inUse.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_inUse, 1);
         Host.Step(10);
 
-        Assert.Equal(new[] { nineNear, nineFar, high, eleven }, Serving("refill:smelter"));
+        Assert.Equal(new[] { plain, nineNear, nineFar, high, eleven }, Serving("refill:smelter"));
 
         Object.Destroy(nineFar.gameObject);
-        Assert.Equal(new[] { nineNear, high, eleven }, Serving("refill:smelter"));
+        Assert.Equal(new[] { plain, nineNear, high, eleven }, Serving("refill:smelter"));
         ZNet.instance.Shutdown();
         Assert.Empty(Serving("refill:smelter"));
     }
