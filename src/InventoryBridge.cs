@@ -59,8 +59,7 @@ namespace SeldeNo
         }
 
         /// <summary>
-        /// Takes from the player first and the rest from the chests in route order; each chest is
-        /// claimed before anything leaves it.
+        /// Takes from the player first and the rest from the chests in route order; see CanDrawFrom.
         /// </summary>
         internal static void RemoveItem(Inventory inventory, string name, int amount, int quality, bool worldLevelBased)
         {
@@ -77,7 +76,7 @@ namespace SeldeNo
             {
                 Inventory chest = MultiUserChestCompat.GetEffectiveInventory(chests[i]);
                 if (chest == null || chest.CountItems(name, quality, worldLevelBased) == 0) continue;
-                if (chest == chests[i].GetInventory() && !ContainerRegistry.TryTakeOwnership(chests[i])) continue;
+                if (!CanDrawFrom(chests[i], chest)) continue;
                 left -= TakeUpTo(chest, name, left, quality, worldLevelBased);
             }
         }
@@ -106,9 +105,18 @@ namespace SeldeNo
             for (int i = 0; i < chests.Count; i++)
             {
                 Inventory chest = MultiUserChestCompat.GetEffectiveInventory(chests[i]);
-                if (chest != null && chest.ContainsItem(item) && (chest != chests[i].GetInventory() || ContainerRegistry.TryTakeOwnership(chests[i]))) return chest;
+                if (chest != null && chest.ContainsItem(item) && CanDrawFrom(chests[i], chest)) return chest;
             }
             return null;
+        }
+
+        /// <summary>
+        /// A chest's own inventory is claimed before anything leaves it; the multi-user chest
+        /// plug-in's reservation is drawn from without touching the chest's owner.
+        /// </summary>
+        private static bool CanDrawFrom(Container container, Inventory from)
+        {
+            return from != container.GetInventory() || ContainerRegistry.TryTakeOwnership(container);
         }
 
         private static int TakeUpTo(Inventory from, string name, int amount, int quality, bool worldLevelBased)
