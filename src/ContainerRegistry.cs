@@ -342,6 +342,7 @@ namespace SeldeNo
             if (context == null || context.Definition == null)
             {
                 Matching.Clear();
+                Invalidate();
                 return Matching;
             }
 

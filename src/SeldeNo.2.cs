@@ -105,10 +105,10 @@ namespace SeldeNo
             if (pending == null) return __exception;
 
             MultiUserChestCompat.Attach(pending.Pending,
-                () => __instance != null,
+                () => (__instance as Component) != null,
                 () =>
                 {
-                    if (__originalMethod == null || __instance == null) return;
+                    if (__originalMethod == null || (__instance as Component) == null) return;
                     // Item arguments are refreshed before the replay because the ones captured at
                     // the first call may no longer be current once the pending chest operation
                     // finishes.

@@ -206,7 +206,7 @@ internal static class MultiUserChestCompat
 		if (waiting)
 		{
 			// Requests are given 8 seconds of real time; after that the action fails and whatever
-			// already arrived is refunded.
+			// arrived, or arrives later, is refunded.
 			if (Time.realtimeSinceStartup - pending.Started < 8f)
 			{
 				return;
@@ -715,7 +715,8 @@ internal static class MultiUserChestCompat
 		}
 		foreach (KeyValuePair<Container, Inventory> entry in pending.Reserves)
 		{
-			if (entry.Key != null && entry.Value != null && entry.Value.NrOfItems() != 0)
+			// Requests still in flight go with the job, so items that arrive late are returned too.
+			if (entry.Key != null && entry.Value != null && (entry.Value.NrOfItems() != 0 || pending.RequestIds.Count != 0))
 			{
 				RefundJob job = new RefundJob
 				{
@@ -723,6 +724,7 @@ internal static class MultiUserChestCompat
 					Reserve = entry.Value,
 					NextTry = Time.realtimeSinceStartup
 				};
+				job.RequestIds.AddRange(pending.RequestIds);
 				Refunds.Add(job);
 				Plugin.Wake();
 			}

@@ -83,7 +83,7 @@ public class CompatTests
     }
 
     [Fact]
-    public void RefillRequestThatNeverFinishesFailsAfterEightSecondsAndLosesNothing()
+    public void RefillRequestThatOutlastsEightSecondsFailsAndLosesNothingWhenItsReplyComesLate()
     {
         using Host host = new Host(null, Muc);
         var (smelter, chest) = SmelterWithOreElsewhere();
@@ -95,6 +95,13 @@ public class CompatTests
         Host.Step(2, 0.5f);
         Assert.Contains("$msg_missingrequirement", host.Player.m_messages);
         Assert.Empty(smelter.m_queue);
+        Assert.Equal(5, Ore(chest.GetInventory()));
+        Assert.Equal(0, Ore(host.Carried));
+
+        ContainerHandler.OwnerResponds = true;
+        Host.Step();
+        Assert.Equal(4, Ore(chest.GetInventory()));
+        Host.Step(3);
         Assert.Equal(5, Ore(chest.GetInventory()));
         Assert.Equal(0, Ore(host.Carried));
     }
