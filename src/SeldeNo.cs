@@ -10,7 +10,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using static ItemDrop;
-using Object = UnityEngine.Object;
 
 namespace SeldeNo;
 
@@ -84,7 +83,7 @@ internal static class MultiUserChestCompat
 		}
 		try
 		{
-			Assembly assembly = ((object)Chainloader.PluginInfos[PluginGuid].Instance).GetType().Assembly;
+			Assembly assembly = Chainloader.PluginInfos[PluginGuid].Instance.GetType().Assembly;
 			Type containerHandler = assembly.GetType("MultiUserChest.ContainerHandler");
 			Type packageHandler = assembly.GetType("MultiUserChest.PackageHandler");
 			_iPackageType = assembly.GetType("MultiUserChest.IPackage");
@@ -116,7 +115,7 @@ internal static class MultiUserChestCompat
 			_available = _removeItemFromChest != null && _addItemToChest != null && _getPackageGeneric != null && _iPackageType != null;
 			if (_available && Plugin.Log != null)
 			{
-				Plugin.Log.LogInfo((object)"MultiUserChest compatibility enabled.");
+				Plugin.Log.LogInfo("MultiUserChest compatibility enabled.");
 			}
 		}
 		catch (Exception ex)
@@ -124,7 +123,7 @@ internal static class MultiUserChestCompat
 			_available = false;
 			if (Plugin.Log != null)
 			{
-				Plugin.Log.LogWarning((object)("Could not initialize MultiUserChest compatibility: " + ex.Message));
+				Plugin.Log.LogWarning("Could not initialize MultiUserChest compatibility: " + ex.Message);
 			}
 		}
 	}
@@ -243,7 +242,7 @@ internal static class MultiUserChestCompat
 		{
 			if (Plugin.Log != null)
 			{
-				Plugin.Log.LogWarning((object)("MultiUserChest routed action failed: " + ex.Message));
+				Plugin.Log.LogWarning("MultiUserChest routed action failed: " + ex.Message);
 			}
 			if (pending.Failed != null)
 			{
@@ -310,7 +309,7 @@ internal static class MultiUserChestCompat
 		Container source = null;
 		for (int i = 0; i < matching.Count; i++)
 		{
-			Inventory inventory = ((matching[i] != null) ? matching[i].GetInventory() : null);
+			Inventory inventory = matching[i] != null ? matching[i].GetInventory() : null;
 			if (inventory != null && inventory.ContainsItem(item))
 			{
 				source = matching[i];
@@ -327,7 +326,7 @@ internal static class MultiUserChestCompat
 			Amount = amount,
 			Quality = item.m_quality,
 			MatchWorldLevel = false,
-			PrefabName = ((item.m_dropPrefab != null) ? item.m_dropPrefab.name : null),
+			PrefabName = item.m_dropPrefab != null ? item.m_dropPrefab.name : null,
 			SourceOnly = source,
 			IgnorePlayer = true
 		};
@@ -370,8 +369,8 @@ internal static class MultiUserChestCompat
 		{
 			return null;
 		}
-		bool flag = false;
-		bool flag2 = true;
+		bool anyRequested = false;
+		bool allCovered = true;
 		for (int j = 0; j < demands.Count; j++)
 		{
 			Demand demand = demands[j];
@@ -380,63 +379,63 @@ internal static class MultiUserChestCompat
 				continue;
 			}
 			pendingAction.Demands.Add(demand);
-			int num = demand.Amount;
+			int missing = demand.Amount;
 			// Items the player already carries reduce the demand first, so only the shortfall is
 			// requested from chests.
 			if (!demand.IgnorePlayer)
 			{
 				Player localPlayer = Player.m_localPlayer;
-				Inventory inventory = ((localPlayer != null) ? ((Humanoid)localPlayer).GetInventory() : null);
+				Inventory inventory = localPlayer != null ? localPlayer.GetInventory() : null;
 				if (inventory != null)
 				{
-					num -= Mathf.Min(num, Count(inventory, demand));
+					missing -= Mathf.Min(missing, Count(inventory, demand));
 				}
 			}
-			if (num <= 0)
+			if (missing <= 0)
 			{
 				continue;
 			}
-			for (int k = 0; k < matching.Count && num > 0; k++)
+			for (int k = 0; k < matching.Count && missing > 0; k++)
 			{
-				Container container2 = matching[k];
-				if (container2 == null || (demand.SourceOnly != null && container2 != demand.SourceOnly))
+				Container container = matching[k];
+				if (container == null || (demand.SourceOnly != null && container != demand.SourceOnly))
 				{
 					continue;
 				}
-				Inventory inventory2 = container2.GetInventory();
-				if (inventory2 != null)
+				Inventory inventory = container.GetInventory();
+				if (inventory != null)
 				{
 					// Chests that are not concurrent are counted but not requested, since they can
 					// be read directly when the action runs. Example: need 10, player has 3, a
 					// local chest has 4, so 3 are requested from the concurrent chest.
-					if (!pendingAction.Concurrent.Contains(container2))
+					if (!pendingAction.Concurrent.Contains(container))
 					{
-						int num2 = Count(inventory2, demand);
-						num -= Mathf.Min(num, num2);
+						int available = Count(inventory, demand);
+						missing -= Mathf.Min(missing, available);
 						continue;
 					}
-					int num3 = RequestFromConcurrent(pendingAction, container2, inventory2, demand, num);
-					if (num3 > 0)
+					int requested = RequestFromConcurrent(pendingAction, container, inventory, demand, missing);
+					if (requested > 0)
 					{
-						flag = true;
-						num -= num3;
+						anyRequested = true;
+						missing -= requested;
 					}
 				}
 			}
-			if (num > 0)
+			if (missing > 0)
 			{
-				flag2 = false;
+				allCovered = false;
 			}
 		}
 		// When no concurrent chest supplied anything, the action would gain nothing from routing,
 		// so null is returned.
-		if (!flag)
+		if (!anyRequested)
 		{
 			return null;
 		}
 		// When something is still short and no request id came back, there is nothing to wait for,
 		// so the action is marked to fail.
-		if (!flag2 && pendingAction.RequestIds.Count == 0)
+		if (!allCovered && pendingAction.RequestIds.Count == 0)
 		{
 			pendingAction.Blocked = true;
 		}
@@ -451,27 +450,26 @@ internal static class MultiUserChestCompat
 		{
 			return 0;
 		}
-		if (!pending.Reserves.TryGetValue(container, out var value))
+		if (!pending.Reserves.TryGetValue(container, out var reserve))
 		{
 			// One 20 by 20 reservation inventory is kept per chest, and removed items land there
 			// until the action runs or a refund takes them back.
-			value = new Inventory("Wire MUC Reservation", (Sprite)null, 20, 20);
-			pending.Reserves.Add(container, value);
+			reserve = new Inventory("Wire MUC Reservation", null, 20, 20);
+			pending.Reserves.Add(container, reserve);
 		}
-		int num = 0;
+		int requested = 0;
 		// Stacks are taken bottom left first, and each request is capped at what is still missing.
-		List<ItemData> list = RefillSelection.BottomLeftFirst(source);
-		for (int i = 0; i < list.Count && num < amount; i++)
+		List<ItemData> items = RefillSelection.BottomLeftFirst(source);
+		for (int i = 0; i < items.Count && requested < amount; i++)
 		{
-			ItemData itemData = list[i];
+			ItemData itemData = items[i];
 			if (Matches(itemData, demand))
 			{
-				int num2 = Mathf.Min(itemData.m_stack, amount - num);
-				int requestId;
-				int num3 = RequestRemove(container, itemData, value, num2, out requestId);
-				if (num3 > 0)
+				int wanted = Mathf.Min(itemData.m_stack, amount - requested);
+				int moved = RequestRemove(container, itemData, reserve, wanted, out int requestId);
+				if (moved > 0)
 				{
-					num += num3;
+					requested += moved;
 					if (requestId != 0)
 					{
 						pending.RequestIds.Add(requestId);
@@ -479,7 +477,7 @@ internal static class MultiUserChestCompat
 				}
 			}
 		}
-		return num;
+		return requested;
 	}
 
 	private static int RequestRemove(Container container, ItemData item, Inventory reserve, int amount, out int requestId)
@@ -496,30 +494,30 @@ internal static class MultiUserChestCompat
 		}
 		// Counted before the call so that, when no request object comes back, the amount moved is
 		// the growth of the reservation.
-		int num = reserve.CountItems(item.m_shared.m_name, item.m_quality, false);
+		int before = reserve.CountItems(item.m_shared.m_name, item.m_quality, false);
 		try
 		{
-			object obj = _removeItemFromChest.Invoke(null, new object[7] { container, item, reserve, new Vector2i(-1, -1), ((Character)localPlayer).GetZDOID(), amount, null });
-			if (obj == null)
+			object request = _removeItemFromChest.Invoke(null, new object[] { container, item, reserve, new Vector2i(-1, -1), localPlayer.GetZDOID(), amount, null });
+			if (request == null)
 			{
-				int num2 = reserve.CountItems(item.m_shared.m_name, item.m_quality, false);
-				return Mathf.Max(0, num2 - num);
+				int after = reserve.CountItems(item.m_shared.m_name, item.m_quality, false);
+				return Mathf.Max(0, after - before);
 			}
-			Type type = obj.GetType();
+			Type type = request.GetType();
 			PropertyInfo propertyInfo = type.GetProperty("RequestID");
 			FieldInfo fieldInfo = type.GetField("dragAmount");
 			if (propertyInfo != null)
 			{
-				requestId = (int)propertyInfo.GetValue(obj, null);
+				requestId = (int)propertyInfo.GetValue(request, null);
 			}
 			// Without a dragAmount field the full requested amount is assumed to be on its way.
-			return (fieldInfo != null) ? Mathf.Max(0, (int)fieldInfo.GetValue(obj)) : amount;
+			return (fieldInfo != null) ? Mathf.Max(0, (int)fieldInfo.GetValue(request)) : amount;
 		}
 		catch (Exception ex)
 		{
 			if (Plugin.Log != null)
 			{
-				Plugin.Log.LogWarning((object)("MultiUserChest reservation failed: " + ex.Message));
+				Plugin.Log.LogWarning("MultiUserChest reservation failed: " + ex.Message);
 			}
 			return 0;
 		}
@@ -535,38 +533,38 @@ internal static class MultiUserChestCompat
 		for (int i = 0; i < pending.Demands.Count; i++)
 		{
 			Demand demand = pending.Demands[i];
-			int num = demand.Amount;
+			int missing = demand.Amount;
 			if (!demand.IgnorePlayer)
 			{
 				Player localPlayer = Player.m_localPlayer;
-				Inventory inventory = ((localPlayer != null) ? ((Humanoid)localPlayer).GetInventory() : null);
+				Inventory inventory = localPlayer != null ? localPlayer.GetInventory() : null;
 				if (inventory != null)
 				{
-					num -= Mathf.Min(num, Count(inventory, demand));
+					missing -= Mathf.Min(missing, Count(inventory, demand));
 				}
 			}
-			for (int j = 0; j < matching.Count && num > 0; j++)
+			for (int j = 0; j < matching.Count && missing > 0; j++)
 			{
 				Container container = matching[j];
 				if (demand.SourceOnly != null && container != demand.SourceOnly)
 				{
 					continue;
 				}
-				Inventory value = null;
-				if (!pending.Reserves.TryGetValue(container, out value))
+				Inventory source = null;
+				if (!pending.Reserves.TryGetValue(container, out source))
 				{
 					if (pending.Concurrent.Contains(container))
 					{
 						continue;
 					}
-					value = ((container != null) ? container.GetInventory() : null);
+					source = container != null ? container.GetInventory() : null;
 				}
-				if (value != null)
+				if (source != null)
 				{
-					num -= Mathf.Min(num, Count(value, demand));
+					missing -= Mathf.Min(missing, Count(source, demand));
 				}
 			}
-			if (num > 0)
+			if (missing > 0)
 			{
 				return false;
 			}
@@ -580,17 +578,17 @@ internal static class MultiUserChestCompat
 		{
 			return 0;
 		}
-		int num = 0;
+		int count = 0;
 		List<ItemData> allItems = inventory.GetAllItems();
 		for (int i = 0; i < allItems.Count; i++)
 		{
 			ItemData itemData = allItems[i];
 			if (Matches(itemData, demand))
 			{
-				num += itemData.m_stack;
+				count += itemData.m_stack;
 			}
 		}
-		return num;
+		return count;
 	}
 
 	private static bool Matches(ItemData item, Demand demand)
@@ -613,7 +611,7 @@ internal static class MultiUserChestCompat
 		{
 			return false;
 		}
-		if (!string.IsNullOrEmpty(demand.PrefabName) && (item.m_dropPrefab == null || ((Object)item.m_dropPrefab).name != demand.PrefabName))
+		if (!string.IsNullOrEmpty(demand.PrefabName) && (item.m_dropPrefab == null || item.m_dropPrefab.name != demand.PrefabName))
 		{
 			return false;
 		}
@@ -634,7 +632,7 @@ internal static class MultiUserChestCompat
 			}
 			// A request is treated as outstanding while a package with its id still exists. Id 0
 			// and reflection errors count as finished.
-			return _getPackageClosed.Invoke(null, new object[1] { id }) != null;
+			return _getPackageClosed.Invoke(null, new object[] { id }) != null;
 		}
 		catch
 		{
@@ -667,7 +665,7 @@ internal static class MultiUserChestCompat
 				{
 					continue;
 				}
-				if (string.IsNullOrEmpty(prefabName) || (itemData.m_dropPrefab != null && ((Object)itemData.m_dropPrefab).name == prefabName))
+				if (string.IsNullOrEmpty(prefabName) || (itemData.m_dropPrefab != null && itemData.m_dropPrefab.name == prefabName))
 				{
 					return itemData;
 				}
@@ -694,9 +692,9 @@ internal static class MultiUserChestCompat
 				continue;
 			}
 			Player localPlayer = Player.m_localPlayer;
-			if (localPlayer == null || !((Humanoid)localPlayer).GetInventory().ContainsItem(itemData))
+			if (localPlayer == null || !localPlayer.GetInventory().ContainsItem(itemData))
 			{
-				string prefabName = ((itemData.m_dropPrefab != null) ? ((Object)itemData.m_dropPrefab).name : null);
+				string prefabName = itemData.m_dropPrefab != null ? itemData.m_dropPrefab.name : null;
 				ItemData reserved = FindReservedItem(itemData.m_shared.m_name, itemData.m_quality, prefabName);
 				if (reserved != null)
 				{
@@ -801,7 +799,7 @@ internal static class MultiUserChestCompat
 			}
 			try
 			{
-				object result = _addItemToChest.Invoke(null, new object[6] { job.Container, itemData, job.Reserve, new Vector2i(-1, -1), ((Character)localPlayer).GetZDOID(), itemData.m_stack });
+				object result = _addItemToChest.Invoke(null, new object[] { job.Container, itemData, job.Reserve, new Vector2i(-1, -1), localPlayer.GetZDOID(), itemData.m_stack });
 				if (result == null)
 				{
 					continue;
@@ -820,7 +818,7 @@ internal static class MultiUserChestCompat
 			{
 				if (Plugin.Log != null)
 				{
-					Plugin.Log.LogWarning((object)("MultiUserChest refund failed: " + ex.Message));
+					Plugin.Log.LogWarning("MultiUserChest refund failed: " + ex.Message);
 				}
 			}
 		}
@@ -833,7 +831,7 @@ internal static class MultiUserChestCompat
 		{
 			return;
 		}
-		Inventory inventory = ((Humanoid)localPlayer).GetInventory();
+		Inventory inventory = localPlayer.GetInventory();
 		List<ItemData> items = new List<ItemData>(reserve.GetAllItems());
 		for (int i = 0; i < items.Count; i++)
 		{
@@ -928,7 +926,7 @@ internal static class MyLittleUIAvailableAmountPatch
 		// This patch applies only when that nested MyLittleUI type and its Postfix exist;
 		// otherwise Prepare returns false and nothing is patched.
 		Type type = AccessTools.TypeByName("MyLittleUI.MyLittleUI+InventoryGui_SetupRequirement_AddAvailableAmount");
-		_target = ((type != null) ? AccessTools.Method(type, "Postfix", (Type[])null, (Type[])null) : null);
+		_target = type != null ? AccessTools.Method(type, "Postfix") : null;
 		return _target != null;
 	}
 
@@ -942,7 +940,7 @@ internal static class MyLittleUIAvailableAmountPatch
 		return Redirect.Calls(instructions, Redirect.Swap(MethodSwaps.CountItemsFrom, MethodSwaps.CountItemsTo));
 	}
 }
-[BepInPlugin("wire.valheim.balancedcraftfromnearbychests", "Wire's Balanced Craft From Nearby Chests", "0.1.11")]
+[BepInPlugin(Guid, Name, Version)]
 [BepInDependency("shudnal.MyLittleUI", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInProcess("valheim.exe")]
 public sealed class Plugin : BaseUnityPlugin
@@ -962,15 +960,14 @@ public sealed class Plugin : BaseUnityPlugin
 	private void Awake()
 	{
 		Instance = this;
-		Log = ((BaseUnityPlugin)this).Logger;
-		ModConfig.Bind(((BaseUnityPlugin)this).Config);
+		Log = Logger;
+		ModConfig.Bind(Config);
 		RouteRegistry.SeedKnownRoutes();
 		SharedRouteRegistry.SeedKnownGroups();
-		_harmony = new Harmony("wire.valheim.balancedcraftfromnearbychests");
+		_harmony = new Harmony(Guid);
 		// Each type is patched on its own, so one failing patch is logged and the others still
 		// apply.
-		Type[] typesFromAssembly = AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly);
-		foreach (Type type in typesFromAssembly)
+		foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
 		{
 			try
 			{
@@ -978,39 +975,33 @@ public sealed class Plugin : BaseUnityPlugin
 			}
 			catch (Exception ex)
 			{
-				((BaseUnityPlugin)this).Logger.LogError((object)("Patch failed for " + type.FullName + ": " + ex.Message));
+				Logger.LogError("Patch failed for " + type.FullName + ": " + ex.Message);
 			}
 		}
-		((BaseUnityPlugin)this).Logger.LogInfo((object)"Wire's Balanced Craft From Nearby Chests 0.1.11 loaded.");
+		Logger.LogInfo(Name + " " + Version + " loaded.");
 	}
 
 	private void Start()
 	{
-		((MonoBehaviour)this).InvokeRepeating("Poll", 0.5f, 0.08f);
+		InvokeRepeating("Poll", 0.5f, ConnectionVisuals.ContextPollSeconds);
 	}
 
 	private void Poll()
 	{
-		try
+		ConnectionVisuals.Poll();
+		// The polling keeps running while the component is disabled and switches it back on
+		// when any subsystem has work.
+		if (Busy)
 		{
-			ConnectionVisuals.Poll();
-			// The polling keeps running while the component is disabled and switches it back on
-			// when any subsystem has work.
-			if (Busy)
-			{
-				((Behaviour)this).enabled = true;
-			}
-		}
-		finally
-		{
+			enabled = true;
 		}
 	}
 
 	internal static void Wake()
 	{
-		if ((Object)(object)Instance != (Object)null && !((Behaviour)Instance).enabled)
+		if (Instance != null && !Instance.enabled)
 		{
-			((Behaviour)Instance).enabled = true;
+			Instance.enabled = true;
 		}
 	}
 
@@ -1028,21 +1019,15 @@ public sealed class Plugin : BaseUnityPlugin
 
 	private void Update()
 	{
-		try
+		MultiUserChestCompat.Update();
+		ContainerRegistry.TickPending();
+		ConnectionVisuals.Update();
+		VanillaConnectionFade.Tick();
+		// Update turns itself off when idle to save per-frame work, and Wake or Poll turn it
+		// back on.
+		if (!Busy)
 		{
-			MultiUserChestCompat.Update();
-			ContainerRegistry.TickPending();
-			ConnectionVisuals.Update();
-			VanillaConnectionFade.Tick();
-			// Update turns itself off when idle to save per-frame work, and Wake or Poll turn it
-			// back on.
-			if (!Busy)
-			{
-				((Behaviour)this).enabled = false;
-			}
-		}
-		finally
-		{
+			enabled = false;
 		}
 	}
 
