@@ -21,7 +21,7 @@ namespace SeldeNo
                 return;
             }
 
-            try { ContainerRegistry.NotifyTitleChanged(__instance); } finally { }
+            ContainerRegistry.NotifyTitleChanged(__instance);
         }
     }
 
@@ -31,13 +31,6 @@ namespace SeldeNo
     {
         [HarmonyPrefix]
         private static void Prefix(ZNetView __instance)
-        {
-            // Delegates at once so the Harmony entry point stays a thin wrapper around the real
-            // work.
-            try { PrefixTimed(__instance); } finally { }
-        }
-
-        private static void PrefixTimed(ZNetView __instance)
         {
             // Remove doubles as the membership test: views never tracked, or already pruned, skip
             // all component lookups.

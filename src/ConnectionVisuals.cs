@@ -279,17 +279,6 @@ namespace SeldeNo
 
         private static void Rebuild(Player player)
         {
-            try
-            {
-                RebuildTimed(player);
-            }
-            finally
-            {
-    }
-        }
-
-        private static void RebuildTimed(Player player)
-        {
             // Every Build method re-adds the keys it wants; anything not re-added is released by
             // RemoveUndesired, so Desired must be cleared first.
             Desired.Clear();
@@ -621,17 +610,6 @@ namespace SeldeNo
 
         private static void UpdateFading()
         {
-            try
-            {
-                UpdateFadingTimed();
-            }
-            finally
-            {
-    }
-        }
-
-        private static void UpdateFadingTimed()
-        {
             // Iterates backwards because entries are removed in place.
             for (int i = Fading.Count - 1; i >= 0; i--)
             {
@@ -743,17 +721,6 @@ namespace SeldeNo
         }
 
         private static void UpdateBeamTransforms(Player player)
-        {
-            try
-            {
-                UpdateBeamTransformsTimed(player);
-            }
-            finally
-            {
-    }
-        }
-
-        private static void UpdateBeamTransformsTimed(Player player)
         {
             foreach (Beam beam in Beams.Values)
                 UpdateBeamTransform(beam, player);

@@ -58,7 +58,7 @@ namespace SeldeNo
         /// </summary>
         private static readonly Func<Container, long, bool> CheckAccess =
             AccessTools.MethodDelegate<Func<Container, long, bool>>(AccessTools.Method(typeof(Container), "CheckAccess",
-                new[] { typeof(long) })!);
+                new[] { typeof(long) }));
 
         private static readonly Dictionary<Container, string> SortTitles = new Dictionary<Container, string>();
         /// <summary>
@@ -107,7 +107,7 @@ namespace SeldeNo
                 TrackedViews.Add(nv.GetInstanceID());
             }
             // Uses the root override view when there is one; if the view has no ZDO yet,
-            // ReindexTimed fills ByZdo later.
+            // Reindex fills ByZdo later.
             var viewForIndex = GetNetView(container);
             if (viewForIndex != null && viewForIndex.IsValid() && viewForIndex.GetZDO() != null)
             {
@@ -263,7 +263,7 @@ namespace SeldeNo
 
             var id = container.GetInstanceID();
             TitleByContainer.TryGetValue(id, out var previous);
-            // Compared with "" because ReindexTimed stores a null text as an empty string.
+            // Compared with "" because Reindex stores a null text as an empty string.
             var current = GetCustomTitle(container) ?? "";
             if (string.Equals(previous, current, StringComparison.Ordinal))
             {
@@ -481,17 +481,6 @@ namespace SeldeNo
 
         private static void Reindex(Container container, bool force)
         {
-            try
-            {
-                ReindexTimed(container, force);
-            }
-            finally
-            {
-            }
-        }
-
-        private static void ReindexTimed(Container container, bool force)
-        {
             if (container == null)
             {
                 return;
@@ -601,17 +590,6 @@ namespace SeldeNo
         }
 
         private static void Refresh(RouteContext context)
-        {
-            try
-            {
-                RefreshTimed(context);
-            }
-            finally
-            {
-            }
-        }
-
-        private static void RefreshTimed(RouteContext context)
         {
             Matching.Clear();
             MatchingVersion++;

@@ -6,21 +6,7 @@ namespace SeldeNo
 {
     internal static class RefillSelection
     {
-        /// <summary>
-        /// The try/finally adds no behaviour; the result is exactly that of FindFirstInChestsTimed.
-        /// </summary>
         internal static ItemDrop.ItemData FindFirstInChests(Component component, Func<ItemDrop.ItemData, bool> accepts)
-        {
-            try
-            {
-                return FindFirstInChestsTimed(component, accepts);
-            }
-            finally
-            {
-            }
-        }
-
-        private static ItemDrop.ItemData FindFirstInChestsTimed(Component component, Func<ItemDrop.ItemData, bool> accepts)
         {
             if (component == null || accepts == null) return null;
             RouteDefinition route = RefillRouting.Resolve(component);

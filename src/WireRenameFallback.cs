@@ -261,28 +261,16 @@ internal static class ContainerHoverRenamePatch
     [HarmonyPrefix]
     private static bool Prefix(Container __instance, ref string __result)
     {
-        try
-        {
-            // On a fresh cache hit the original GetHoverText is skipped. The postfix still runs
-            // and gets the same cached text back through BuildHoverText.
-            if (!RenameFallback.TryCachedHover(__instance, out string cached)) return true;
-            __result = cached;
-            return false;
-        }
-        finally
-        {
-        }
+        // On a fresh cache hit the original GetHoverText is skipped. The postfix still runs
+        // and gets the same cached text back through BuildHoverText.
+        if (!RenameFallback.TryCachedHover(__instance, out string cached)) return true;
+        __result = cached;
+        return false;
     }
 
     [HarmonyPostfix]
     private static void Postfix(Container __instance, ref string __result)
     {
-        try
-        {
-            __result = RenameFallback.BuildHoverText(__instance, __result);
-        }
-        finally
-        {
-        }
+        __result = RenameFallback.BuildHoverText(__instance, __result);
     }
 }
