@@ -503,17 +503,14 @@ namespace SeldeNo
                 return null;
 
             GameObject instance = null;
-
+            int prefabId = prefab.GetInstanceID();
+            Stack<GameObject> stack;
+            if (Pool.TryGetValue(prefabId, out stack))
             {
-                int prefabId = prefab.GetInstanceID();
-                Stack<GameObject> stack;
-                if (Pool.TryGetValue(prefabId, out stack))
-                {
-                    // Pooled entries that Unity has destroyed compare equal to null, so they are
-                    // skipped until a live instance is found or the stack is empty.
-                    while (stack.Count > 0 && instance == null)
-                        instance = stack.Pop();
-                }
+                // Pooled entries that Unity has destroyed compare equal to null, so they are
+                // skipped until a live instance is found or the stack is empty.
+                while (stack.Count > 0 && instance == null)
+                    instance = stack.Pop();
             }
 
             if (instance == null)

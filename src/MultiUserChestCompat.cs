@@ -72,8 +72,7 @@ namespace SeldeNo
                 // rotation must stay within 1 degree.
                 if (current == null || (current.transform.position - position).sqrMagnitude >= 0.01f || Quaternion.Angle(current.transform.rotation, rotation) >= 1f)
                     return false;
-                float staminaCost = GetBuildStamina(__instance);
-                return !(__instance.HaveStamina(staminaCost) == false);
+                return __instance.HaveStamina(GetBuildStamina(__instance));
             };
             Action finish = () => CompleteBuild(__instance, piece, tool);
             MultiUserChestCompat.Attach(pending, guard, finish, () => MucActionPreflight.Missing(__instance));

@@ -75,7 +75,7 @@ internal static class RenameFallback
         {
             // This mod's own Harmony id is excluded, so its own patches never count as an external
             // renamer.
-            if (!string.Equals(owner, "wire.valheim.balancedcraftfromnearbychests", StringComparison.Ordinal))
+            if (!string.Equals(owner, Plugin.Guid, StringComparison.Ordinal))
                 owners.Add(owner);
         }
 
